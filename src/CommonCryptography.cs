@@ -208,7 +208,7 @@ namespace Syvetix.Utils
 					cs.Close();
 				}
 
-				return Encoding.Unicode.GetString(memStream.ToArray());
+				return Convert.ToBase64String(memStream.ToArray());
 			}
 		}
 
@@ -236,7 +236,7 @@ namespace Syvetix.Utils
 		{
 			
 				MemoryStream memStream = new MemoryStream();
-				byte[] buffer = Encoding.Unicode.GetBytes(text);
+				byte[] buffer = Convert.FromBase64String(text);
 
 				using (var aes = System.Security.Cryptography.Aes.Create())
 				{

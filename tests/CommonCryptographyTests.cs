@@ -75,6 +75,15 @@ namespace Syvetix.Utils.Tests
 		}
 
 		[Fact]
+		public void AesTextDecryptsBack()
+		{
+			string encrypted = CommonCryptography.AesEncrypt("Grüße, world", "0123456789abcdef", "12345678");
+
+			Assert.NotEqual("Grüße, world", encrypted);
+			Assert.Equal("Grüße, world", CommonCryptography.AesDecrypt(encrypted, "0123456789abcdef", "12345678"));
+		}
+
+		[Fact]
 		public void XorTwiceGivesTheTextBack()
 		{
 			string scrambled = CommonCryptography.SimpleStringXor("Grüße, world", 0x5A);

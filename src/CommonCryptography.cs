@@ -258,7 +258,7 @@ namespace Syvetix.Utils
 		{
 			using (var md5 = System.Security.Cryptography.MD5.Create())
 			{
-				return Encoding.UTF8.GetString(md5.ComputeHash(b, 0, b.Length));
+				return Convert.ToBase64String(md5.ComputeHash(b, 0, b.Length));
 			}
 		}
 

@@ -107,6 +107,7 @@ namespace Syvetix.Utils.Tests
 		public void Md5SumsTheText()
 		{
 			Assert.Equal("CE1473CF80C6B3FDA8E3DFC006ADC315", CommonCryptography.GetMd5Sum("abc"));
+			Assert.Equal("Uonfc331cyb83SJZevsfrA==", CommonCryptography.GenerateMd5Checksum(new byte[] { 1, 2, 3 }));
 			Assert.Equal(CommonCryptography.GenerateMd5Checksum(new byte[] { 1, 2, 3 }), CommonCryptography.GenerateMd5Checksum(new byte[] { 1, 2, 3 }));
 			Assert.NotEqual(CommonCryptography.GenerateMd5Checksum(new byte[] { 1, 2, 3 }), CommonCryptography.GenerateMd5Checksum(new byte[] { 1, 2, 4 }));
 		}

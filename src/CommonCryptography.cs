@@ -214,13 +214,11 @@ namespace Syvetix.Utils
 
 		public static string SimpleStringXor(string data, int key)
 		{
-			var strled = new StringBuilder(data);
-
 			var finished = new StringBuilder(data.Length);
 
 			for (int i = 0; i < data.Length; i++)
 			{
-				char c = strled[i];
+				char c = data[i];
 				c = (char)(c ^ key);
 				finished.Append(c);
 			}
